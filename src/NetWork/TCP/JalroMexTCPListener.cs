@@ -18,10 +18,11 @@ namespace NorlaVo.NetWork.TCP
         public IPAddress localIP;//本地IP地址
         public string localPort;//本地端口号
         private Socket tmpSocket;//客户端通讯对象
+        private volatile bool listening;//是否正在监听，Close时置为false
         /// <summary>
         /// 客户端Socket对象列表
         /// </summary>
-        public List<Socket> clientSockets;
+        public List<Socket> clientSockets = new List<Socket>();
 
         /// <summary>
         /// 最大监听客户数量
@@ -85,8 +86,9 @@ namespace NorlaVo.NetWork.TCP
             CheckTCPListenner();//检查TCP服务器监听属性对象是否存在
             //开始监听
             tcpLisener.Start();
-            // This loop never returns, so StartListen blocks its calling thread for good and
-            // should run on a thread of its own.
+            listening = true;
+            // This loop runs until Close stops the listener, so StartListen blocks its calling
+            // thread and should run on a thread of its own.
             while (true)
             {
                 try
@@ -124,8 +126,12 @@ namespace NorlaVo.NetWork.TCP
                 }
                 catch (Exception ex)
                 {
-                    // An accept failure, including the one Stop causes, shows a box and loops
-                    // again, so no exception leaves this method.
+                    // Once Close has stopped the listener, the accept failure ends the loop quietly;
+                    // any other accept failure shows a box and loops again.
+                    if (!listening)
+                    {
+                        return;
+                    }
                     MessageBox.Show("错误信息：" + ex.Message, "错误！");
                 }
             }
@@ -137,6 +143,7 @@ namespace NorlaVo.NetWork.TCP
         public void Close()
         {   
             //停止监听
+            listening = false;
             tcpLisener.Stop();
             //关闭客户端的连接
             lock (clientSockets)
