@@ -71,7 +71,7 @@ namespace NorlaVo.Tests
             listener.Close();
             Assert.True(server.Join(5000));
             Assert.True(reader.Join(5000));
-            Assert.Equal(0, Application.OpenForms.Count);
+            Assert.Empty(Application.OpenForms);
             client.Close();
         }
 
@@ -104,7 +104,7 @@ namespace NorlaVo.Tests
             Thread secondReader = Connect(second, "39104", msg => { });
             Assert.True(secondReader.Join(5000));
             Assert.False(firstReader.Join(200));
-            Assert.Equal(1, listener.clientSockets.Count);
+            Assert.Single(listener.clientSockets);
             first.Close();
             second.Close();
             listener.Close();
