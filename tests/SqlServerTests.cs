@@ -51,8 +51,10 @@ namespace NorlaVo.Tests
         [Fact]
         public void DbTypesMapToSqlDbTypes()
         {
-            DbType[] dbTypes = { DbType.AnsiString, DbType.Boolean, DbType.Int32, DbType.Double, DbType.DateTime, DbType.String };
-            SqlDbType[] expected = { SqlDbType.VarChar, SqlDbType.Bit, SqlDbType.Int, SqlDbType.Float, SqlDbType.SmallDateTime, SqlDbType.BigInt };
+            DbType[] dbTypes = { DbType.AnsiString, DbType.Boolean, DbType.Int32, DbType.Double, DbType.DateTime,
+                DbType.String, DbType.Decimal, DbType.Guid, DbType.Int64 };
+            SqlDbType[] expected = { SqlDbType.VarChar, SqlDbType.Bit, SqlDbType.Int, SqlDbType.Float, SqlDbType.DateTime,
+                SqlDbType.NVarChar, SqlDbType.Decimal, SqlDbType.UniqueIdentifier, SqlDbType.BigInt };
             SqlCommand cmd = new SqlCommand();
             for (int i = 0; i < dbTypes.Length; i++)
             {

@@ -154,9 +154,16 @@ namespace NorlaVo.DataBase
                     value = SqlDbType.Float;
                     break;
                 case DbType.DateTime:
-                    // SmallDateTime is minute-precise and covers 1900 to 2079; other DateTime
-                    // values fail or lose seconds.
-                    value = SqlDbType.SmallDateTime;
+                    value = SqlDbType.DateTime;
+                    break;
+                case DbType.String:
+                    value = SqlDbType.NVarChar;
+                    break;
+                case DbType.Decimal:
+                    value = SqlDbType.Decimal;
+                    break;
+                case DbType.Guid:
+                    value = SqlDbType.UniqueIdentifier;
                     break;
                 default:
                     break;
