@@ -22,7 +22,11 @@ namespace NorlaVo.Tests
         /// </summary>
         static Thread Connect(JalroMexTCPClient client, string port, JalroMexTCPClient.MessageChuLi handler)
         {
-            Assert.True(client.ConnectSever("127.0.0.1", port));
+            // A failed connect shows a box, so it runs on a thread that the test does not wait on for ever.
+            bool connected = false;
+            Thread connect = new Thread(() => connected = client.ConnectSever("127.0.0.1", port)) { IsBackground = true };
+            connect.Start();
+            Assert.True(connect.Join(5000) && connected);
             client.FuncChuLiMessage = handler;
             Thread reader = new Thread(client.GetMessage) { IsBackground = true };
             reader.Start();
@@ -51,6 +55,45 @@ namespace NorlaVo.Tests
             Assert.Equal("hi", msgText);
             Assert.True(answers.TryTake(out msgText, 5000));
             Assert.Equal("re:hi", msgText);
+            client.Close();
+            Assert.True(SpinWait.SpinUntil(() => listener.clientSockets.Count == 0, 5000));
+
+            // The same client connects again after Close.
+            Connect(client, "39101", answers.Add);
+            Assert.True(client.SendMessage("again"));
+            Assert.True(answers.TryTake(out msgText, 5000));
+            Assert.Equal("re:again", msgText);
+            client.Close();
+            listener.Close();
+        }
+
+        static string Gather(BlockingCollection<string> chunks, int length)
+        {
+            string text = "", chunk;
+            while (text.Length < length && chunks.TryTake(out chunk, 5000))
+            {
+                text += chunk;
+            }
+            return text;
+        }
+
+        [Fact]
+        public void CharacterAcrossReadBoundaryIsDecodedWhole()
+        {
+            BlockingCollection<string> received = new BlockingCollection<string>(), answers = new BlockingCollection<string>();
+            JalroMexTCPListener listener = new JalroMexTCPListener(IPAddress.Loopback, "39107");
+            listener.funcChuLi = received.Add;
+            Start(listener);
+            JalroMexTCPClient client = new JalroMexTCPClient();
+            Connect(client, "39107", answers.Add);
+            Assert.True(SpinWait.SpinUntil(() => listener.clientSockets.Count == 1, 5000));
+            // Both read buffers hold 1024 bytes, so the bytes of the last character fall into two reads.
+            string message = new string('a', 1023) + "中";
+
+            Assert.True(client.SendMessage(message));
+            Assert.Equal(message, Gather(received, message.Length));
+            Assert.True(listener.SendToClient(listener.clientSockets[0], message));
+            Assert.Equal(message, Gather(answers, message.Length));
             client.Close();
             listener.Close();
         }

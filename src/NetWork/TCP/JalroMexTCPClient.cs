@@ -146,6 +146,9 @@ namespace NorlaVo.NetWork.TCP
                 if (this.FuncChuLiMessage != null)//当属性中设置了消息处理方法时便执行下列操作
                 {
                     byte[] recvBuffer = new byte[1024];
+                    // The decoder keeps the bytes of a character that a read cuts in two for the next read.
+                    Decoder decoder = Encoding.Default.GetDecoder();
+                    char[] recvChars = new char[Encoding.Default.GetMaxCharCount(recvBuffer.Length)];
                     try
                     {
                         //判断网络流中的数据是否是可读的
@@ -164,7 +167,7 @@ namespace NorlaVo.NetWork.TCP
                                 break;
                             }
                             //对传过来的数据进行解码
-                            string responseText = Encoding.Default.GetString(recvBuffer, 0, bytes);
+                            string responseText = new string(recvChars, 0, decoder.GetChars(recvBuffer, 0, bytes, recvChars, 0));
                             //去掉首位空格
                             responseText = responseText.Trim();
                             //调用消息处理方法处理接收的数据
@@ -190,9 +193,14 @@ namespace NorlaVo.NetWork.TCP
             try
             {
                 //关闭流连接
-                stream.Close();
+                if (stream != null)
+                {
+                    stream.Close();
+                }
                 //关闭客户端连接
                 tcpClient.Close();
+                // A closed TcpClient cannot connect again, so CheckTCPClient makes a new one.
+                tcpClient = null;
             }
             catch
             {

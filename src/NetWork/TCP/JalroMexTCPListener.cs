@@ -190,6 +190,9 @@ namespace NorlaVo.NetWork.TCP
                     {
                         //设置接收消息缓冲区空间
                         byte[] recvByte = new byte[1024];
+                        // The decoder keeps the bytes of a character that a read cuts in two for the next read.
+                        Decoder decoder = Encoding.Default.GetDecoder();
+                        char[] recvChars = new char[Encoding.Default.GetMaxCharCount(recvByte.Length)];
                         while (true)
                         {
                             try
@@ -203,7 +206,7 @@ namespace NorlaVo.NetWork.TCP
                                     break;
                                 }
                                 //通过基本的编码格式获取消息
-                                string strTemp = Encoding.Default.GetString(recvByte, 0, count);
+                                string strTemp = new string(recvChars, 0, decoder.GetChars(recvByte, 0, count, recvChars, 0));
                                 // funcChuLi runs on the per-client thread, so a handler that
                                 // touches controls must marshal to the UI thread.
                                 funcChuLi.Invoke(strTemp);
