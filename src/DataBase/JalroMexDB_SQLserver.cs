@@ -63,8 +63,7 @@ namespace NorlaVo.DataBase
         public static DbCommand GetDbCommand(string sql, DbConnection con)
         {
             // A non-SqlConnection yields null here, producing a command with no connection.
-            SqlConnection p_objCon1 = con as SqlConnection;
-            return new SqlCommand(sql, p_objCon1);
+            return new SqlCommand(sql, con as SqlConnection);
         }
 
         /// <summary>
@@ -73,13 +72,11 @@ namespace NorlaVo.DataBase
         /// <returns></returns>
         public static string GetSysConnectionString()
         {
-            string t_strConString;
             // Values are concatenated without escaping, so a semicolon in a value changes the
             // meaning of the string. Example: server "db1", database "Shop" gives "Data
             // Source=db1;Initial Catalog=Shop;User ID=...;Password=...".
-            t_strConString = "Data Source=" + server + ";Initial Catalog=" + database + ";"
+            return "Data Source=" + server + ";Initial Catalog=" + database + ";"
                 + "User ID=" + user + ";Password=" + password;
-            return t_strConString;
         }
 
         /// <summary>
