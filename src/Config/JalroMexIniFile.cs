@@ -96,8 +96,8 @@ namespace NorlaVo.Config
                   if (!File.Exists(m_fileName))
                   {
                       // Creates an empty file so later reads and writes target an existing file.
-                      StreamWriter m_sw = new StreamWriter(m_fileName);
-                      m_sw.Close();
+                      StreamWriter sw = new StreamWriter(m_fileName);
+                      sw.Close();
                   }
 
               }

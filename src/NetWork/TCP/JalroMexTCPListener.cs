@@ -174,13 +174,13 @@ namespace NorlaVo.NetWork.TCP
         /// <summary>
         /// 接收指定客户端的消息，连接结束后将其移出客户端列表
         /// </summary>
-        /// <param name="tmpSocket">客户端Socket对象</param>
-        private void ReceiveClient(Socket tmpSocket)
+        /// <param name="clientSocket">客户端Socket对象</param>
+        private void ReceiveClient(Socket clientSocket)
         {
             try
             {
                 //开始监听该客户端是否有消息发送过来
-                if (tmpSocket.Connected)
+                if (clientSocket.Connected)
                 {
                     if (funcChuLi == null)
                     {
@@ -198,7 +198,7 @@ namespace NorlaVo.NetWork.TCP
                             try
                             {
                                 //如果有发送过来消息，则存放在接收缓冲区
-                                int count = tmpSocket.Receive(recvByte);
+                                int count = clientSocket.Receive(recvByte);
                                 // Receive returns 0 when the peer has shut down its side, which
                                 // ends this client's loop.
                                 if (count <= 0)
@@ -215,7 +215,7 @@ namespace NorlaVo.NetWork.TCP
                             {
                                 // A failed Receive while still connected is retried with the same
                                 // buffer.
-                                if (!tmpSocket.Connected)
+                                if (!clientSocket.Connected)
                                 {
                                     break;
                                 }
@@ -230,9 +230,9 @@ namespace NorlaVo.NetWork.TCP
                 // MaxClients is freed.
                 lock (clientSockets)
                 {
-                    clientSockets.Remove(tmpSocket);
+                    clientSockets.Remove(clientSocket);
                 }
-                tmpSocket.Close();
+                clientSocket.Close();
             }
         }
 
@@ -248,9 +248,9 @@ namespace NorlaVo.NetWork.TCP
             try
             {
                 //对发送的消息进行编码格式处理
-                byte[] recvBuffer = Encoding.Default.GetBytes(msg.ToCharArray());
+                byte[] sendBuffer = Encoding.Default.GetBytes(msg.ToCharArray());
                 //发送消息
-                clientSocket.Send(recvBuffer);
+                clientSocket.Send(sendBuffer);
                 result = true;
             }
             catch (Exception ex)
